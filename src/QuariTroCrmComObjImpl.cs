@@ -234,10 +234,10 @@ namespace BriviLor
       bool bResult = true;
 
       string strXml = @"<connectioninfo>"
-                      + "<server>" + m_strServer + "</server>"
-                      + "<user>" + m_strUser + "</user>"
-                      + "<password>" + m_strPassword + "</password>"
-                      + "<domain>" + m_strDomain + "</domain>"
+                      + "<server>" + System.Security.SecurityElement.Escape(m_strServer) + "</server>"
+                      + "<user>" + System.Security.SecurityElement.Escape(m_strUser) + "</user>"
+                      + "<password>" + System.Security.SecurityElement.Escape(m_strPassword) + "</password>"
+                      + "<domain>" + System.Security.SecurityElement.Escape(m_strDomain) + "</domain>"
                       + "</connectioninfo>";
 
       bResult = WriteTmpFile(TMPFILEID.MASTERTMPFILE, strXml, true);
@@ -318,7 +318,7 @@ namespace BriviLor
       }
       catch(System.Web.Services.Protocols.SoapException e)
       {
-        m_strExceptionMsg = e.Message + " " + e.Detail.OuterXml + " Source: " + e.Source;
+        m_strExceptionMsg = e.Message + " " + (null == e.Detail ? string.Empty : e.Detail.OuterXml) + " Source: " + e.Source;
         bResult = false;
       }
       catch (Exception e)
@@ -407,7 +407,6 @@ namespace BriviLor
         }
         else if (strEntityType.Equals(EN_TYPE_NOTE))
         {
-          strXmlIn = string.Empty;
           strXml = ((CRMNotesManager)setWebClient(EP_NOTE, new CRMNotesManager())).Retrieve(m_userAuth, strEntityId, strXmlIn);
           if (strXmlIn.Length != 0)
             bResult = WriteTmpFile(TMPFILEID.MASTERTMPFILE, strXmlIn, true);
@@ -453,7 +452,7 @@ namespace BriviLor
       }
       catch(System.Web.Services.Protocols.SoapException e)
       {
-        m_strExceptionMsg = "Entity:" + strEntityType + ", " + e.Message + " " + e.Detail.OuterXml + " Source: " + e.Source;
+        m_strExceptionMsg = "Entity:" + strEntityType + ", " + e.Message + " " + (null == e.Detail ? string.Empty : e.Detail.OuterXml) + " Source: " + e.Source;
         bResult = false;
       }
       catch (Exception e)
@@ -466,7 +465,7 @@ namespace BriviLor
         bResult = false;
       else
       {
-        bResult = WriteTmpFile(TMPFILEID.MASTERTMPFILE, strXml, true);
+        bResult &= WriteTmpFile(TMPFILEID.MASTERTMPFILE, strXml, true);
       }
 
     return bResult;
@@ -554,7 +553,7 @@ namespace BriviLor
       }
       catch(System.Web.Services.Protocols.SoapException e)
       {
-        m_strExceptionMsg = "ErrorMessage: Entity:" + strEntityType + ", " + e.Message + " " + e.Detail.OuterXml + " Source: " + e.Source;
+        m_strExceptionMsg = "ErrorMessage: Entity:" + strEntityType + ", " + e.Message + " " + (null == e.Detail ? string.Empty : e.Detail.OuterXml) + " Source: " + e.Source;
         bResult = false;
       }
       catch (Exception e)
@@ -661,7 +660,7 @@ namespace BriviLor
       }
       catch(System.Web.Services.Protocols.SoapException e)
       {
-        m_strExceptionMsg = "ErrorMessage: Entity:" + strEntityType + ", " + e.Message + " " + e.Detail.OuterXml + " Source: " + e.Source;
+        m_strExceptionMsg = "ErrorMessage: Entity:" + strEntityType + ", " + e.Message + " " + (null == e.Detail ? string.Empty : e.Detail.OuterXml) + " Source: " + e.Source;
         return false;
       }
       catch (Exception e)
@@ -740,7 +739,7 @@ namespace BriviLor
       }
       catch(System.Web.Services.Protocols.SoapException e)
       {
-        m_strExceptionMsg = "ErrorMessage: Entity:" + strEntityType + ", " + e.Message + " " + e.Detail.OuterXml + " Source: " + e.Source;
+        m_strExceptionMsg = "ErrorMessage: Entity:" + strEntityType + ", " + e.Message + " " + (null == e.Detail ? string.Empty : e.Detail.OuterXml) + " Source: " + e.Source;
         return false;
       }
       catch (Exception e)
@@ -796,7 +795,7 @@ namespace BriviLor
       {
         if (RetrieveEntityXML(nType, ref strXml))
         {
-          WriteTmpFile(TMPFILEID.MASTERTMPFILE, strXml, true);
+          bResult = WriteTmpFile(TMPFILEID.MASTERTMPFILE, strXml, true);
         }
         else
           bResult = false;
