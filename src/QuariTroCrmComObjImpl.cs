@@ -816,7 +816,7 @@ namespace BriviLor
     //---------------------------------------------------------------------------------
     private bool OpenTmpFileForRead(TMPFILEID nFileNo)
     {
-      if ((((int)nFileNo == (int)TMPFILEID.MASTERTMPFILE) && (null != m_strmReader[(int)TMPFILEID.MASTERTMPFILE]))
+      if (((nFileNo == TMPFILEID.MASTERTMPFILE) && (null != m_strmReader[(int)TMPFILEID.MASTERTMPFILE]))
       ||  ((nFileNo == TMPFILEID.ACTIVITYTMPFILE) && (null != m_strmReader[(int)TMPFILEID.ACTIVITYTMPFILE])))
         return true;
       try
@@ -836,7 +836,7 @@ namespace BriviLor
     //---------------------------------------------------------------------------------
 		private bool OpenTmpFileForWrite(TMPFILEID nFileNo)
     {
-      if ((((int)nFileNo == (int)TMPFILEID.MASTERTMPFILE) && (null != m_strmWriter[(int)TMPFILEID.MASTERTMPFILE]))
+      if (((nFileNo == TMPFILEID.MASTERTMPFILE) && (null != m_strmWriter[(int)TMPFILEID.MASTERTMPFILE]))
       ||  ((nFileNo == TMPFILEID.ACTIVITYTMPFILE) && (null != m_strmWriter[(int)TMPFILEID.ACTIVITYTMPFILE])))
         return true;
       try
