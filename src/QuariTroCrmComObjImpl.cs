@@ -288,7 +288,7 @@ namespace BriviLor
       else
         strUserID   = string.Empty;
 
-      strUserType = 8.ToString();
+      strUserType = "8";
 
       return bResult;
     }
